@@ -274,7 +274,7 @@ public sealed class EldavanService : IDisposable
                     var root = doc.RootElement;
                     title = root.TryGetProperty("title", out var t) ? t.GetString() : title;
                     source = root.TryGetProperty("url", out var s) ? s.GetString() : "";
-                    at = root.TryGetProperty("capturedAt", out var a) ? a.GetString() : "";
+                    at = root.TryGetProperty("archived", out var a) ? a.GetString() : "";
                     sha = root.TryGetProperty("sha256", out var h) ? h.GetString() : "";
                     bytes = root.TryGetProperty("bytes", out var b) ? b.GetInt64() : 0;
                 }
@@ -341,7 +341,7 @@ public sealed class EldavanService : IDisposable
                 return HttpResponse.Json(new { ok = false, error = $"active tab is {active}; this credential is for {host} (pass force to override)" });
         }
 
-        var result = _host.EvalAsync(BuildFillScript(item.User, item.Secret)).GetAwaiter().GetResult();
+        var result = _host.EvalAsync(BuildFillScript(item.User, item.Secret), tab.Id).GetAwaiter().GetResult();
         bool filled = result != null && result.Contains('1');
         Log.Info($"vault fill {item.Id} filled={filled}");
         return HttpResponse.Json(new { ok = filled, filled, url = tab.Url });

@@ -1,0 +1,118 @@
+using System.Net;
+using System.Text.Json;
+using Xunit;
+
+namespace TelviNia.Tests;
+
+public class StoreRouteTests
+{
+    [Fact]
+    public void Vault_keeps_secrets_out_of_the_list_and_fills_only_the_matching_site()
+    {
+        var id = Bridge.Post("/api/vault/set", new { label = "Example", user = "sam", url = "https://www.example.com", secret = "s3cret" }).GetProperty("id").GetString()!;
+        Assert.Matches("^vt_[0-9a-f]{10}$", id);
+        Assert.DoesNotContain("s3cret", File.ReadAllText(Paths.VaultFile));
+
+        var listed = Bridge.Get("/api/vault").GetProperty("items").EnumerateArray().Single(i => i.GetProperty("id").GetString() == id);
+        Assert.Equal("", listed.GetProperty("secret").GetString());
+        Assert.Equal("s3cret", Bridge.Post("/api/vault/reveal", new { id }).GetProperty("secret").GetString());
+
+        Bridge.Host.ActiveUrl = "https://evil.test/login";
+        var refused = Bridge.Post("/api/vault/fill", new { id });
+        Assert.False(refused.GetProperty("ok").GetBoolean());
+        Assert.Contains("evil.test", refused.GetProperty("error").GetString());
+
+        Bridge.Host.ActiveUrl = "https://example.com/login";
+        Bridge.Host.Evals.Clear();
+        Assert.True(Bridge.Post("/api/vault/fill", new { id }).GetProperty("filled").GetBoolean());
+        Assert.Equal(7, Bridge.Host.Evals.Single().Tab);
+        Assert.Contains("\"s3cret\"", Bridge.Host.Evals.Single().Js);
+
+        Assert.True(Bridge.Post("/api/vault/remove", new { id }).GetProperty("ok").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Post, "/api/vault/reveal", new { id }).Status);
+    }
+
+    [Fact]
+    public void History_is_listed_newest_first_filtered_by_every_term_and_cleared()
+    {
+        HistoryStore.Clear();
+        HistoryStore.Add("https://a.example/one", "Alpha page");
+        HistoryStore.Add("https://b.example/two", "Beta page");
+        HistoryStore.Add("https://c.example/three", "Alpha beta");
+
+        var all = Bridge.Get("/api/history").GetProperty("items").EnumerateArray().Select(i => i.GetProperty("url").GetString()).ToList();
+        Assert.Equal(new[] { "https://c.example/three", "https://b.example/two", "https://a.example/one" }, all);
+        var hits = Bridge.Get("/api/history?q=alpha+BETA").GetProperty("items");
+        Assert.Equal("https://c.example/three", hits.EnumerateArray().Single().GetProperty("url").GetString());
+        Assert.Equal(2, Bridge.Get("/api/history?limit=2").GetProperty("items").GetArrayLength());
+
+        Bridge.Post("/api/history/clear", new { });
+        Assert.Equal(0, Bridge.Get("/api/history").GetProperty("items").GetArrayLength());
+        Assert.Equal(0, Bridge.Get("/api/health").GetProperty("history").GetInt32());
+    }
+
+    [Fact]
+    public void Settings_round_trip_and_a_bad_body_is_refused()
+    {
+        Bridge.Post("/api/settings", new { omniEnabled = true, omniModel = "tiny.gguf" });
+        var s = Bridge.Get("/api/settings");
+        Assert.True(s.GetProperty("omniEnabled").GetBoolean());
+        Assert.Equal("tiny.gguf", s.GetProperty("omniModel").GetString());
+
+        Bridge.Post("/api/omni/mode", new { enabled = false });
+        Assert.False(Bridge.Get("/api/settings").GetProperty("omniEnabled").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/settings", "{not json").Status);
+    }
+
+    [Fact]
+    public void Snaps_are_taken_listed_served_and_deleted()
+    {
+        var snap = Bridge.Post("/api/snap", new { mode = "full" }).GetProperty("snap");
+        var id = snap.GetProperty("id").GetString()!;
+        Assert.EndsWith("-full.png", id);
+        Assert.Contains(Bridge.Get("/api/snaps").GetProperty("items").EnumerateArray(), i => i.GetProperty("id").GetString() == id);
+
+        var shot = Bridge.Send(HttpMethod.Get, snap.GetProperty("url").GetString()!);
+        Assert.Equal(HttpStatusCode.OK, shot.Status);
+        Assert.StartsWith("\u0089PNG", shot.Body.Replace('\uFFFD', '\u0089'));
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Get, "/shots/today/x.png").Status);
+
+        Assert.True(Bridge.Post("/api/snaps/delete", new { id }).GetProperty("ok").GetBoolean());
+        Assert.False(Bridge.Post("/api/snaps/delete", new { id }).GetProperty("ok").GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Get, snap.GetProperty("url").GetString()!).Status);
+    }
+
+    [Fact]
+    public void Weights_are_served_whole_or_by_range_and_paths_stay_inside()
+    {
+        Directory.CreateDirectory(Paths.ModelsDir);
+        File.WriteAllText(Path.Combine(Paths.ModelsDir, "tiny.gguf"), "0123456789");
+
+        var whole = Bridge.Send(HttpMethod.Get, "/omni/weights/tiny.gguf");
+        Assert.Equal("0123456789", whole.Body);
+        var part = Bridge.Send(HttpMethod.Get, "/omni/weights/tiny.gguf", tweak: r => r.Headers.Add("Range", "bytes=2-5"));
+        Assert.Equal(HttpStatusCode.PartialContent, part.Status);
+        Assert.Equal("2345", part.Body);
+        Assert.Equal("789", Bridge.Send(HttpMethod.Get, "/omni/weights/tiny.gguf", tweak: r => r.Headers.Add("Range", "bytes=7-")).Body);
+
+        Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Get, "/omni/weights/none.gguf").Status);
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Get, "/omni/weights/..%2Fstate%2Fbible.json").Status);
+        Assert.Contains(Bridge.Get("/api/omni/state").GetProperty("models").EnumerateArray(), m => m.GetProperty("files").GetInt32() >= 1);
+    }
+
+    [Fact]
+    public void Bridge_refuses_posts_without_the_token_foreign_hosts_and_unlisted_origins()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, Bridge.Send(HttpMethod.Post, "/api/history/clear", new { }, token: false).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, Bridge.Send(HttpMethod.Post, "/api/history/clear", new { }, token: false,
+            tweak: r => r.Headers.Add("X-ELDAVAN-Token", "guess")).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, Bridge.Send(HttpMethod.Get, "/api/health", tweak: r => r.Headers.Host = "evil.example:9337").Status);
+
+        using var http = new HttpClient();
+        using var ok = http.Send(new HttpRequestMessage(HttpMethod.Get, Bridge.Url("/api/health")) { Headers = { { "Origin", "http://localhost:8796" } } });
+        Assert.Equal("http://localhost:8796", ok.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        using var foreign = http.Send(new HttpRequestMessage(HttpMethod.Get, Bridge.Url("/api/health")) { Headers = { { "Origin", "http://evil.example" } } });
+        Assert.False(foreign.Headers.Contains("Access-Control-Allow-Origin"));
+    }
+}
