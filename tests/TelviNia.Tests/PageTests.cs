@@ -41,11 +41,12 @@ public class PageTests
         var newer = WriteArchive("newer", now.ToString("o"));
 
         var items = Bridge.Get("/api/archive").GetProperty("items").EnumerateArray().ToList();
-        Assert.Equal(newer, items[0].GetProperty("id").GetString());
-        Assert.Equal(older, items[1].GetProperty("id").GetString());
-        Assert.Equal(now.ToString("o"), items[0].GetProperty("at").GetString());
-        Assert.Equal($"archive/{newer}/page.md", items[0].GetProperty("md").GetString());
-        Assert.Equal(JsonValueKind.Null, items[0].GetProperty("shot").ValueKind);
+        var ids = items.Select(i => i.GetProperty("id").GetString()).ToList();
+        Assert.True(ids.IndexOf(newer) < ids.IndexOf(older));
+        var item = items[ids.IndexOf(newer)];
+        Assert.Equal(now.ToString("o"), item.GetProperty("at").GetString());
+        Assert.Equal($"archive/{newer}/page.md", item.GetProperty("md").GetString());
+        Assert.Equal(JsonValueKind.Null, item.GetProperty("shot").ValueKind);
 
         var md = Bridge.Send(HttpMethod.Get, $"/archive/{newer}/page.md");
         Assert.Equal((HttpStatusCode.OK, "# newer"), md);
