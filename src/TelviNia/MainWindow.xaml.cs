@@ -185,7 +185,7 @@ public partial class MainWindow : Window, IBrowserHost
     private void Back_Click(object sender, RoutedEventArgs e) { if (_active?.View.CanGoBack == true) _active.View.GoBack(); }
     private void Forward_Click(object sender, RoutedEventArgs e) { if (_active?.View.CanGoForward == true) _active.View.GoForward(); }
     private void Reload_Click(object sender, RoutedEventArgs e) => _active?.View.Reload();
-    private void CloseTab_Click(object sender, RoutedEventArgs e) { if (_active != null) Close(_active); }
+    private void CloseTab_Click(object sender, RoutedEventArgs e) { if (_active != null) CloseTab(_active); }
     private void Bookmarks_Click(object sender, RoutedEventArgs e) => ShowOrganizer();
     private void Omni_Click(object sender, RoutedEventArgs e) => ShowOmni();
 
@@ -205,7 +205,7 @@ public partial class MainWindow : Window, IBrowserHost
         RefreshBookmarks();
     }
 
-    private bool Close(Tab tab)
+    private bool CloseTab(Tab tab)
     {
         _tabs.Remove(tab);
         Views.Children.Remove(tab.View);
@@ -270,7 +270,7 @@ public partial class MainWindow : Window, IBrowserHost
         => await Script($"(function(){{var e=document.querySelector({JsonSerializer.Serialize(selector)});if(!e)return false;e.focus();e.value={JsonSerializer.Serialize(text)};" +
                         "e.dispatchEvent(new Event('input',{bubbles:true}));e.dispatchEvent(new Event('change',{bubbles:true}));return true;})()", tabId) == "true";
 
-    public Task<bool> CloseTabAsync(int tabId) => Task.FromResult(Ui(() => Find(tabId) is { } tab && Close(tab)));
+    public Task<bool> CloseTabAsync(int tabId) => Task.FromResult(Ui(() => Find(tabId) is { } tab && CloseTab(tab)));
 
     public async Task<object> FindAsync(string text, bool forward, int? tabId)
         => new { ok = true, found = await Script($"window.find({JsonSerializer.Serialize(text)},false,{(!forward).ToString().ToLowerInvariant()},true)", tabId) == "true" };
