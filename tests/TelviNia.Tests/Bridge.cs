@@ -64,25 +64,25 @@ public sealed class TestHost : IBrowserHost
     }
     public Task<object> SnapAsync(string mode, int? tabId) => Task.FromResult<object>(new { ok = true, snap = SnapshotStore.Save(Png, mode) });
     public List<HistoryEntry> HistoryEntries(int limit) => HistoryStore.Entries(limit);
-    public List<DownloadEntry> DownloadsList() => new();
+    public List<DownloadEntry> DownloadsList() => new() { new DownloadEntry { Url = "https://example.com/f.zip", State = "completed", Bytes = 5 } };
     public Settings CurrentSettings() => SettingsStore.Load();
     public void ApplySettings(Settings s) => SettingsStore.Save(s);
     public string EngineVersion() => "test";
     public void RefreshBookmarks() { }
     public void SetOmni(bool on) { }
 
-    public Task<string> OpenAsync(string url, bool newTab) => throw new NotSupportedException();
+    public Task<string> OpenAsync(string url, bool newTab) => Task.FromResult($"{url} {newTab}");
+    public Task<object> ArchiveAsync(string url, string title, string id) => Task.FromResult<object>(new { ok = true, url, title, id });
+    public Task<object> SetZoomAsync(double factor, int? tabId) => Task.FromResult<object>(new { factor, tabId });
+    public Task<bool> CloseTabAsync(int tabId) => Task.FromResult(tabId == 7);
+    public Task<int> CookieCountAsync() => Task.FromResult(3);
     public Task<string> GetTextAsync(int? tabId) => throw new NotSupportedException();
     public Task<object> SnapshotAsync(int? tabId) => throw new NotSupportedException();
     public Task<string> HtmlAsync(int? tabId) => throw new NotSupportedException();
     public Task<string> ScreenshotAsync(int? tabId) => throw new NotSupportedException();
     public Task<bool> ClickAsync(string selector, int? tabId) => throw new NotSupportedException();
     public Task<bool> TypeAsync(string selector, string text, int? tabId) => throw new NotSupportedException();
-    public Task<bool> CloseTabAsync(int tabId) => throw new NotSupportedException();
-    public Task<object> ArchiveAsync(string url, string title, string id) => throw new NotSupportedException();
     public Task<object> FindAsync(string text, bool forward, int? tabId) => throw new NotSupportedException();
-    public Task<int> CookieCountAsync() => throw new NotSupportedException();
     public Task<bool> ClearCookiesAsync() => throw new NotSupportedException();
-    public Task<object> SetZoomAsync(double factor, int? tabId) => throw new NotSupportedException();
     public Task<string> SavePdfAsync(int? tabId) => throw new NotSupportedException();
 }

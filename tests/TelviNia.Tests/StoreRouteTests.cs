@@ -49,6 +49,7 @@ public class StoreRouteTests
         Bridge.Post("/api/history/clear", new { });
         Assert.Equal(0, Bridge.Get("/api/history").GetProperty("items").GetArrayLength());
         Assert.Equal(0, Bridge.Get("/api/health").GetProperty("history").GetInt32());
+        Assert.Equal("completed", Bridge.Get("/api/downloads").GetProperty("items")[0].GetProperty("state").GetString());
     }
 
     [Fact]
@@ -63,6 +64,33 @@ public class StoreRouteTests
         Assert.False(Bridge.Get("/api/settings").GetProperty("omniEnabled").GetBoolean());
 
         Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/settings", "{not json").Status);
+        Assert.Equal(3, Bridge.Get("/api/cookies").GetProperty("count").GetInt32());
+    }
+
+    [Fact]
+    public void Agent_control_reaches_the_chosen_tab_and_refuses_calls_missing_their_subject()
+    {
+        Assert.Equal("https://example.com/x True", Bridge.Post("/api/agent/open", new { url = "https://example.com/x" }).GetProperty("tab").GetString());
+        Assert.Equal("https://example.com/y False", Bridge.Post("/api/open", new { url = "https://example.com/y", newTab = false }).GetProperty("tab").GetString());
+        Assert.Equal(3, Bridge.Post("/api/agent/zoom?tab=3", new { factor = 1.5 }).GetProperty("tabId").GetInt32());
+        Assert.Equal(9, Bridge.Post("/api/agent/zoom?tab=3", new { factor = 1.5, tab = 9 }).GetProperty("tabId").GetInt32());
+        Assert.True(Bridge.Post("/api/agent/close", new { tab = 7 }).GetProperty("ok").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/open", new { }).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/eval", new { js = " " }).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/close", new { }).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/find", new { }).Status);
+    }
+
+    [Fact]
+    public void Archiving_finds_the_record_by_id_or_by_its_url_and_hands_it_to_the_window()
+    {
+        var rec = BibleStore.Add($"https://Archive.example/{Guid.NewGuid():N}/", "To keep", "", null, "", "manual").Record;
+
+        var byUrl = Bridge.Post("/api/bible/archive", new { url = rec.Url.Replace("archive.example", "ARCHIVE.example") + "/#top" });
+        Assert.Equal((rec.Url, "To keep", rec.Id), (byUrl.GetProperty("url").GetString(), byUrl.GetProperty("title").GetString(), byUrl.GetProperty("id").GetString()));
+        Assert.Equal(rec.Url, Bridge.Post("/api/bible/archive", new { id = rec.Id }).GetProperty("url").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Post, "/api/bible/archive", new { url = "https://nowhere.example" }).Status);
     }
 
     [Fact]
