@@ -148,8 +148,13 @@ public partial class MainWindow : Window, IBrowserHost
         }
         var url = _active?.Url ?? "";
         if (!AddressBox.IsKeyboardFocused) AddressBox.Text = url;
+        StarBtn.Content = IsPinned(url) ? "★" : "☆";
+    }
+
+    private static bool IsPinned(string url)
+    {
         var norm = BibleStore.Normalize(url);
-        StarBtn.Content = BibleStore.Load().Records.Any(r => r.Url == norm && r.Tags.Contains("fav")) ? "★" : "☆";
+        return BibleStore.Load().Records.Any(r => r.Url == norm && r.Tags.Contains("fav"));
     }
 
     private void RenderFavourites()
@@ -199,9 +204,7 @@ public partial class MainWindow : Window, IBrowserHost
     private void Star_Click(object sender, RoutedEventArgs e)
     {
         if (_active == null || _active.Url.Length == 0) return;
-        var norm = BibleStore.Normalize(_active.Url);
-        var pinned = BibleStore.Load().Records.Any(r => r.Url == norm && r.Tags.Contains("fav"));
-        BibleStore.SetFavourite(_active.Url, _active.Title, !pinned);
+        BibleStore.SetFavourite(_active.Url, _active.Title, !IsPinned(_active.Url));
         RefreshBookmarks();
     }
 

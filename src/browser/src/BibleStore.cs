@@ -166,9 +166,10 @@ public static class BibleStore
     {
         lock (Gate)
         {
+            var norm = Normalize(url);
             var exists = Change(doc =>
             {
-                var rec = doc.Records.FirstOrDefault(r => r.Url == Normalize(url));
+                var rec = doc.Records.FirstOrDefault(r => r.Url == norm);
                 if (rec == null) return (false, false);
                 if (on && !rec.Tags.Contains("fav")) rec.Tags.Add("fav");
                 if (!on) rec.Tags.Remove("fav");
@@ -182,12 +183,16 @@ public static class BibleStore
     public static List<Bookmark> Favourites(int n) => TelviNia.Favourites.Ordered().Take(n).ToList();
 
     /// <summary>Counts a visit on the record of a page, if it has one.</summary>
-    public static void CountVisit(string url) => Change(doc =>
+    public static void CountVisit(string url)
     {
-        var rec = doc.Records.FirstOrDefault(r => r.Url == Normalize(url));
-        if (rec != null) rec.Visits++;
-        return (rec != null, 0);
-    });
+        var norm = Normalize(url);
+        Change(doc =>
+        {
+            var rec = doc.Records.FirstOrDefault(r => r.Url == norm);
+            if (rec != null) rec.Visits++;
+            return (rec != null, 0);
+        });
+    }
 
     /// <summary>Keeps the archive copy's state on its record.</summary>
     public static void SetArchive(string id, ArchiveState state) => Change(doc =>
