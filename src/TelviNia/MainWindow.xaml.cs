@@ -118,6 +118,7 @@ public partial class MainWindow : Window, IBrowserHost
                 entry.State = op.State.ToString().ToLowerInvariant();
                 entry.Bytes = op.BytesReceived;
             };
+            op.BytesReceivedChanged += (_, _) => entry.Bytes = op.BytesReceived;
         };
         tab.Ready = Navigated(core);
         core.Navigate(url);
@@ -291,7 +292,9 @@ public partial class MainWindow : Window, IBrowserHost
 
     public Task<string> ScreenshotAsync(int? tabId) => UiAsync(async () =>
     {
-        var png = await ArchiveService.CaptureViewportAsync(Need(tabId).Core);
+        var tab = Need(tabId);
+        Show(tab); // a collapsed WebView2 does not paint
+        var png = await ArchiveService.CaptureViewportAsync(tab.Core);
         if (png == null) return null!;
         var path = DataFile("screens", "png");
         await File.WriteAllBytesAsync(path, png);
@@ -308,6 +311,7 @@ public partial class MainWindow : Window, IBrowserHost
     {
         var norm = BibleStore.Normalize(url);
         var tab = _tabs.FirstOrDefault(t => BibleStore.Normalize(t.Url) == norm) ?? await NewTab(url);
+        Show(tab);
         await Task.WhenAny(tab.Ready, Task.Delay(TimeSpan.FromSeconds(30)));
         var result = await ArchiveService.CaptureAsync(tab.View, url, title, id);
         BibleStore.SetArchive(id, result.State);
@@ -316,7 +320,9 @@ public partial class MainWindow : Window, IBrowserHost
 
     public Task<object> SnapAsync(string mode, int? tabId) => UiAsync<object>(async () =>
     {
-        var core = Need(tabId).Core;
+        var tab = Need(tabId);
+        Show(tab);
+        var core = tab.Core;
         var full = mode == "full";
         var png = full ? await ArchiveService.CaptureFullPageAsync(core) : await ArchiveService.CaptureViewportAsync(core);
         if (png == null) return new { ok = false, error = "capture failed" };

@@ -24,6 +24,10 @@ public class BibleTests
         Assert.Equal("exists", again.GetProperty("status").GetString());
         Assert.Equal(id, again.GetProperty("record").GetProperty("id").GetString());
 
+        var bare = $"example.com/{Guid.NewGuid():N}";
+        Assert.Equal("https://" + bare, Bridge.Post("/api/bible/add", new { url = bare }).GetProperty("record").GetProperty("url").GetString());
+        Assert.True(Bridge.Post("/api/bible/fav", new { url = $"https://{bare}/" }).GetProperty("exists").GetBoolean());
+
         var hits = Bridge.Get("/api/bible/search?q=zebra+handbook").GetProperty("hits");
         Assert.Contains(hits.EnumerateArray(), h => h.GetProperty("id").GetString() == id);
 

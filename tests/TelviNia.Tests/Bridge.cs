@@ -71,7 +71,12 @@ public sealed class TestHost : IBrowserHost
     public void RefreshBookmarks() { }
     public void SetOmni(bool on) { }
 
-    public Task<string> OpenAsync(string url, bool newTab) => Task.FromResult($"{url} {newTab}");
+    public (string Url, bool NewTab) Opened;
+    public Task<string> OpenAsync(string url, bool newTab)
+    {
+        Opened = (url, newTab);
+        return Task.FromResult("7");
+    }
     public Task<object> ArchiveAsync(string url, string title, string id) => Task.FromResult<object>(new { ok = true, url, title, id });
     public Task<object> SetZoomAsync(double factor, int? tabId) => Task.FromResult<object>(new { factor, tabId });
     public Task<bool> CloseTabAsync(int tabId) => Task.FromResult(tabId == 7);

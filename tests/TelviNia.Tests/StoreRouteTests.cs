@@ -70,11 +70,15 @@ public class StoreRouteTests
     [Fact]
     public void Agent_control_reaches_the_chosen_tab_and_refuses_calls_missing_their_subject()
     {
-        Assert.Equal("https://example.com/x True", Bridge.Post("/api/agent/open", new { url = "https://example.com/x" }).GetProperty("tab").GetString());
-        Assert.Equal("https://example.com/y False", Bridge.Post("/api/open", new { url = "https://example.com/y", newTab = false }).GetProperty("tab").GetString());
+        var tab = Bridge.Post("/api/agent/open", new { url = "https://example.com/x" }).GetProperty("tab").GetString();
+        Assert.Equal(("https://example.com/x", true), Bridge.Host.Opened);
+        Bridge.Post("/api/open", new { url = "https://example.com/y", newTab = false });
+        Assert.Equal(("https://example.com/y", false), Bridge.Host.Opened);
         Assert.Equal(3, Bridge.Post("/api/agent/zoom?tab=3", new { factor = 1.5 }).GetProperty("tabId").GetInt32());
         Assert.Equal(9, Bridge.Post("/api/agent/zoom?tab=3", new { factor = 1.5, tab = 9 }).GetProperty("tabId").GetInt32());
-        Assert.True(Bridge.Post("/api/agent/close", new { tab = 7 }).GetProperty("ok").GetBoolean());
+        // the id that open hands out, sent back as it came
+        Assert.Equal(7, Bridge.Post("/api/agent/zoom", new { factor = 1.5, tab }).GetProperty("tabId").GetInt32());
+        Assert.True(Bridge.Post("/api/agent/close", new { tab }).GetProperty("ok").GetBoolean());
 
         Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/open", new { }).Status);
         Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Post, "/api/agent/eval", new { js = " " }).Status);

@@ -34,10 +34,11 @@ public static class BibleStore
 
     public static string NowIso() => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
 
-    /// <summary>Scheme and host in lower case, no fragment, no trailing slash.</summary>
+    /// <summary>Scheme (https:// when none is given) and host in lower case, no fragment, no trailing slash.</summary>
     public static string Normalize(string url)
     {
         url = (url ?? "").Trim();
+        if (!url.Contains("://")) url = "https://" + url;
         if (!Uri.TryCreate(url, UriKind.Absolute, out var u)) return url;
         var s = u.GetLeftPart(UriPartial.Query);
         return u.Query.Length == 0 ? s.TrimEnd('/') : s;

@@ -471,8 +471,7 @@ public sealed class EldavanService : IDisposable
 
     private HttpResponse AgentClose(HttpRequest req)
     {
-        using var doc = Parse(req);
-        int tab = doc.RootElement.TryGetProperty("tab", out var t) && t.TryGetInt32(out var n) ? n : -1;
+        int tab = TabId(req) ?? -1;
         if (tab <= 0) return HttpResponse.Error("tab required", 400);
         return HttpResponse.Json(new { ok = _host.CloseTabAsync(tab).GetAwaiter().GetResult() });
     }
@@ -695,7 +694,7 @@ public sealed class EldavanService : IDisposable
             try
             {
                 using var doc = JsonDocument.Parse(req.Body);
-                if (doc.RootElement.TryGetProperty("tab", out var t) && t.TryGetInt32(out int n)) return n;
+                if (doc.RootElement.TryGetProperty("tab", out var t) && int.TryParse(t.ValueKind == JsonValueKind.String ? t.GetString() : t.GetRawText(), out int n)) return n;
             }
             catch { /* fall through to query value */ }
         }
