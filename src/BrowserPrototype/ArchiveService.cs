@@ -57,7 +57,9 @@ public static class ArchiveService
         var meta = new
         {
             id, url, title, sha256 = sha, bytes = (long)htmlBytes.Length,
-            archived = BibleStore.NowIso(), files = new[] { "page.html", "page.txt", "page.md", "shot.png", "thumb.png" },
+            archived = BibleStore.NowIso(), files = png is { Length: > 0 }
+                ? new[] { "page.html", "page.txt", "page.md", "shot.png", "thumb.png" }
+                : new[] { "page.html", "page.txt", "page.md" },
             layout = "WebView2"
         };
         await File.WriteAllTextAsync(metaPath, JsonSerializer.Serialize(meta, new JsonSerializerOptions { WriteIndented = true }),
@@ -76,7 +78,9 @@ public static class ArchiveService
             State = state,
             Sha256 = sha,
             Bytes = htmlBytes.Length,
-            Files = new List<string> { "page.html", "page.txt", "page.md", "shot.png", "meta.json" }
+            Files = png is { Length: > 0 }
+                ? new List<string> { "page.html", "page.txt", "page.md", "shot.png", "meta.json" }
+                : new List<string> { "page.html", "page.txt", "page.md", "meta.json" }
         };
     }
 

@@ -259,7 +259,11 @@ public partial class BookmarksWindow : Window
         ClearCue();
         if (!e.Data.GetDataPresent(DragFormat)) return;
         if (!(e.Data.GetData(DragFormat) is string id) || string.IsNullOrWhiteSpace(id)) return;
-        Favourites.Move(id, InsertIndex(e.GetPosition(PinList)));
+        var at = InsertIndex(e.GetPosition(PinList));
+        // in a search the rows are hits: the pin lands where the pinned hit under the cursor stands among the pins
+        if (SearchBox.Text?.Trim().Length > 0)
+            at = PinList.Children[at] is Border { Tag: string hit } ? Favourites.Ordered().FindIndex(p => p.Id == hit) : -1;
+        if (at >= 0) Favourites.Move(id, at);
         _changed?.Invoke();
         Render();
         Status("reordered");

@@ -162,7 +162,7 @@ public static class Omni
                 "board.human"          => Mcp("board_human",   args),
                 "vault.list"           => Get(ForgeBase + "/api/vault"),
                 "vault.read"           => Get(ForgeBase + "/api/vault/" + Uri.EscapeDataString(Str(args, "id"))),
-                _ => new LimbResult(false, "{\"error\":\"unknown limb: " + name + "\"}", 404),
+                _ => new LimbResult(false, "{\"error\":" + JsonSerializer.Serialize("unknown limb: " + name) + "}", 404),
             };
         } catch (Exception e) {
             return new LimbResult(false, "{\"error\":" + JsonSerializer.Serialize(e.Message) + "}", 500);

@@ -263,6 +263,7 @@ public sealed class HttpServer : IDisposable
     {
         200 => "OK",
         201 => "Created",
+        206 => "Partial Content",
         400 => "Bad Request",
         401 => "Unauthorized",
         403 => "Forbidden",

@@ -51,6 +51,17 @@ public class BibleTests
 
         Bridge.Post("/api/bible/update", new { id, status = "deleted" });
         Assert.DoesNotContain(Bridge.Get("/api/bible").GetProperty("records").EnumerateArray(), r => r.GetProperty("id").GetString() == id);
+
+        // a file that cannot be read is kept, not replaced by the next change
+        var file = Path.Combine(Paths.StateDir, "bible.json");
+        var kept = File.ReadAllText(file);
+        File.WriteAllText(file, "{ not json");
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, Bridge.Send(HttpMethod.Post, "/api/bible/add", new { url = NewUrl() }).Status);
+            Assert.Equal("{ not json", File.ReadAllText(file));
+        }
+        finally { File.WriteAllText(file, kept); }
     }
 
     [Fact]

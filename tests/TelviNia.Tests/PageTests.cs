@@ -51,6 +51,8 @@ public class PageTests
         var md = Bridge.Send(HttpMethod.Get, $"/archive/{newer}/page.md");
         Assert.Equal((HttpStatusCode.OK, "# newer"), md);
         Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Get, $"/archive/{newer}/shot.png").Status);
+        using var page = new HttpClient().Send(new HttpRequestMessage(HttpMethod.Get, Bridge.Url($"/archive/{newer}/page.html")));
+        Assert.Equal("sandbox", page.Headers.GetValues("Content-Security-Policy").Single());
         Assert.Equal(HttpStatusCode.BadRequest, Bridge.Send(HttpMethod.Get, "/archive/BM_X/page.md").Status);
     }
 }

@@ -30,6 +30,16 @@ public class StoreRouteTests
 
         Assert.True(Bridge.Post("/api/vault/remove", new { id }).GetProperty("ok").GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, Bridge.Send(HttpMethod.Post, "/api/vault/reveal", new { id }).Status);
+
+        // a vault that cannot be decrypted is kept, not replaced by the next save
+        var kept = File.ReadAllBytes(Paths.VaultFile);
+        File.WriteAllBytes(Paths.VaultFile, new byte[] { 1, 2, 3 });
+        try
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, Bridge.Send(HttpMethod.Post, "/api/vault/set", new { label = "New", secret = "x" }).Status);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Paths.VaultFile));
+        }
+        finally { File.WriteAllBytes(Paths.VaultFile, kept); }
     }
 
     [Fact]
@@ -140,6 +150,10 @@ public class StoreRouteTests
         Assert.Equal(HttpStatusCode.Unauthorized, Bridge.Send(HttpMethod.Post, "/api/history/clear", new { }, token: false,
             tweak: r => r.Headers.Add("X-ELDAVAN-Token", "guess")).Status);
         Assert.Equal(HttpStatusCode.Forbidden, Bridge.Send(HttpMethod.Get, "/api/health", tweak: r => r.Headers.Host = "evil.example:9337").Status);
+        // an action needs the token whatever the method; a read route answers a GET without it
+        Assert.Equal(HttpStatusCode.Unauthorized, Bridge.Send(HttpMethod.Get, "/api/history/clear", token: false).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, Bridge.Send(HttpMethod.Put, "/api/vault/reveal", new { id = "vt_0000000000" }, token: false).Status);
+        Assert.Equal(HttpStatusCode.OK, Bridge.Send(HttpMethod.Get, "/api/history", token: false).Status);
 
         using var http = new HttpClient();
         using var ok = http.Send(new HttpRequestMessage(HttpMethod.Get, Bridge.Url("/api/health")) { Headers = { { "Origin", "http://localhost:8796" } } });

@@ -14,7 +14,8 @@ public static class VaultStore
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TELVINIA-VAULT-v1");
     static readonly JsonSerializerOptions Opts = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    static List<VaultItem> Read()
+    /// <summary>An unreadable vault reads as empty, or throws for a change so that no write replaces it.</summary>
+    static List<VaultItem> Read(bool forChange = false)
     {
         lock (Gate)
         {
@@ -27,6 +28,7 @@ public static class VaultStore
             catch (Exception ex)
             {
                 Log.Error("vault read failed: " + ex.GetType().Name);
+                if (forChange) throw;
                 return new List<VaultItem>();
             }
         }
@@ -53,30 +55,36 @@ public static class VaultStore
 
     public static VaultItem Set(string? id, string? label, string? user, string? url, string? notes, string? secret)
     {
-        var items = Read();
-        var entry = string.IsNullOrWhiteSpace(id) ? null : items.FirstOrDefault(i => i.Id == id);
-        if (entry == null)
+        lock (Gate)
         {
-            entry = new VaultItem { Id = "vt_" + Guid.NewGuid().ToString("N")[..10] };
-            items.Add(entry);
+            var items = Read(forChange: true);
+            var entry = string.IsNullOrWhiteSpace(id) ? null : items.FirstOrDefault(i => i.Id == id);
+            if (entry == null)
+            {
+                entry = new VaultItem { Id = "vt_" + Guid.NewGuid().ToString("N")[..10] };
+                items.Add(entry);
+            }
+            if (label != null) entry.Label = label.Trim();
+            if (user != null) entry.User = user.Trim();
+            if (url != null) entry.Url = url.Trim();
+            if (notes != null) entry.Notes = notes;
+            if (!string.IsNullOrEmpty(secret)) entry.Secret = secret;
+            entry.Updated = BibleStore.NowIso();
+            Write(items);
+            Log.Info("vault set " + entry.Id + " label=" + entry.Label);
+            return entry;
         }
-        if (label != null) entry.Label = label.Trim();
-        if (user != null) entry.User = user.Trim();
-        if (url != null) entry.Url = url.Trim();
-        if (notes != null) entry.Notes = notes;
-        if (!string.IsNullOrEmpty(secret)) entry.Secret = secret;
-        entry.Updated = BibleStore.NowIso();
-        Write(items);
-        Log.Info("vault set " + entry.Id + " label=" + entry.Label);
-        return entry;
     }
 
     public static bool Remove(string id)
     {
-        var items = Read();
-        bool removed = items.RemoveAll(i => i.Id == id) > 0;
-        if (removed) Write(items);
-        return removed;
+        lock (Gate)
+        {
+            var items = Read(forChange: true);
+            bool removed = items.RemoveAll(i => i.Id == id) > 0;
+            if (removed) Write(items);
+            return removed;
+        }
     }
 
     public static int Count() => Read().Count;

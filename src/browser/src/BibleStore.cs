@@ -51,7 +51,8 @@ public static class BibleStore
     static List<string> CleanTags(IEnumerable<string>? tags)
         => (tags ?? Array.Empty<string>()).Select(t => t.Trim().ToLowerInvariant()).Where(t => t.Length > 0).Distinct().ToList();
 
-    public static BibleDoc Load()
+    /// <summary>An unreadable file loads as an empty document, or throws for a change so that no save replaces it.</summary>
+    public static BibleDoc Load(bool forChange = false)
     {
         lock (Gate)
         {
@@ -64,6 +65,7 @@ public static class BibleStore
             catch (Exception ex)
             {
                 Log.Warn("bible load: " + ex.Message);
+                if (forChange) throw;
             }
             if (doc.Folders.Count == 0)
                 doc.Folders = CanonFolders.Select(f => new BibleFolder { Name = f.Name, Purpose = f.Purpose }).ToList();
@@ -82,7 +84,7 @@ public static class BibleStore
     {
         lock (Gate)
         {
-            var doc = Load();
+            var doc = Load(forChange: true);
             var (changed, result) = change(doc);
             if (changed) Save(doc);
             return result;

@@ -48,7 +48,15 @@ public sealed class EldavanService : IDisposable
         return host is "127.0.0.1" or "localhost" or "[::1]" or "::1";
     }
 
-    /// POST requests must carry the control token held in the user's own profile.
+    /// Routes a GET may read without the token; every other request must carry it.
+    private static readonly HashSet<string> ReadRoutes = new()
+    {
+        "/api/health", "/api/links", "/api/omni/state", "/api/favourites", "/api/snaps", "/api/cookies", "/api/bible",
+        "/api/bible/search", "/api/bible/stats", "/api/bible/ai", "/api/archive", "/api/history", "/api/downloads",
+        "/api/settings", "/api/vault", "/api/agent/status"
+    };
+
+    /// Requests other than a GET of a page, a file or a read route must carry the control token held in the user's own profile.
     private bool Authorized(HttpRequest req)
         => req.Headers.TryGetValue("X-ELDAVAN-Token", out var t) && string.Equals(t, _token, StringComparison.Ordinal);
 
@@ -58,7 +66,8 @@ public sealed class EldavanService : IDisposable
         {
             if (!HostAllowed(req)) return HttpResponse.Error("host not allowed", 403);
 
-            if (req.Method == "POST" && !Authorized(req)) return HttpResponse.Error("bad or missing X-ELDAVAN-Token", 401);
+            var open = req.Method == "GET" && (!req.Path.StartsWith("/api/") || ReadRoutes.Contains(req.Path.TrimEnd('/')));
+            if (!open && !Authorized(req)) return HttpResponse.Error("bad or missing X-ELDAVAN-Token", 401);
 
             var path = req.Path.TrimEnd('/');
             if (path.Length == 0) path = "/";
@@ -643,7 +652,10 @@ public sealed class EldavanService : IDisposable
         var full = Path.GetFullPath(Path.Combine(Paths.ArchiveDir, id, name));
         if (!full.StartsWith(Path.GetFullPath(Paths.ArchiveDir), StringComparison.OrdinalIgnoreCase)) return HttpResponse.Error("bad path", 400);
         if (!File.Exists(full)) return HttpResponse.Error("not archived: " + name, 404);
-        return HttpResponse.Bytes(File.ReadAllBytes(full), Mime(name));
+        // an archived page runs in a sandbox of its own, never as the bridge's origin
+        var archived = HttpResponse.Bytes(File.ReadAllBytes(full), Mime(name));
+        archived.Headers["Content-Security-Policy"] = "sandbox";
+        return archived;
     }
 
     private static HttpResponse ServeShot(string path)
