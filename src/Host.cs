@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace TelviNia;
 
 /// <summary>The browser operations the application delegates to.</summary>

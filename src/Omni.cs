@@ -1,26 +1,9 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
-using MediaColor     = System.Windows.Media.Color;
-using MediaBrush     = System.Windows.Media.Brush;
-using MediaBrushes   = System.Windows.Media.Brushes;
-using MediaRectangle = System.Windows.Shapes.Rectangle;
-using WpfButton      = System.Windows.Controls.Button;
-using WpfGrid        = System.Windows.Controls.Grid;
-using WpfPanel       = System.Windows.Controls.StackPanel;
-using WpfTextBox     = System.Windows.Controls.TextBox;
 
 namespace TelviNia;
 
@@ -213,7 +196,7 @@ public static class Omni
 
     // ---- argument plumbing: tolerant, an absent field is never an error ----
 
-    private static Omni.LimbResult Mcp(string tool, JsonElement args)
+    private static LimbResult Mcp(string tool, JsonElement args)
     {
         var call = new
         {
@@ -278,14 +261,14 @@ public static class Omni
 
     // ---- the limb reports outcome, not liveness: a failed status is not ok ----
 
-    private static Omni.LimbResult Get(string url)
+    private static LimbResult Get(string url)
     {
         using var r = Http.GetAsync(url).GetAwaiter().GetResult();
         var body = r.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         return new LimbResult(r.IsSuccessStatusCode, body, (int)r.StatusCode);
     }
 
-    private static Omni.LimbResult Post(string url, object payload)
+    private static LimbResult Post(string url, object payload)
     {
         using var c = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
         using var r = Http.PostAsync(url, c).GetAwaiter().GetResult();

@@ -1,6 +1,4 @@
 using System.Net.Http;
-using System.Runtime;
-using System.Text;
 using System.Text.Json;
 
 namespace TelviNia;
