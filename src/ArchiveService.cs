@@ -56,7 +56,7 @@ public static class ArchiveService
         var sha = Convert.ToHexString(SHA256.HashData(htmlBytes)).ToLowerInvariant();
         var meta = new
         {
-            id, url, title, sha256 = sha, bytes = (long)htmlBytes.Length,
+            id, url, title, sha256 = sha, bytes = htmlBytes.Length,
             archived = BibleStore.NowIso(), files = png is { Length: > 0 }
                 ? new[] { "page.html", "page.txt", "page.md", "shot.png", "thumb.png" }
                 : new[] { "page.html", "page.txt", "page.md" },

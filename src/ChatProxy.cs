@@ -52,7 +52,7 @@ public static class ChatProxy
             var live = doc.Records.Where(r => r.Status == "active").ToList();
             var archived = live.Count(r => r.IsArchived);
             var byFolder = string.Join(", ",
-                BibleStore.CanonFolders.Select(f => $"{f.Item1}={live.Count(r => r.Folder == f.Item1)}"));
+                BibleStore.CanonFolders.Select(f => $"{f.Name}={live.Count(r => r.Folder == f.Name)}"));
             return $"ELDAVAN CONTEXT (live from this machine, {DateTime.Now:yyyy-MM-dd HH:mm}):\n" +
                    $"- The Bookmark Bible is Sam Carter's LOCAL LINK ARCHIVE, not a " +
                    $"religious text: {live.Count} records across 10 folders, {archived} archived. " +

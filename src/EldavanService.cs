@@ -372,8 +372,8 @@ public sealed class EldavanService : IDisposable
         var url = Str(doc.RootElement, "url");
         if (string.IsNullOrWhiteSpace(url)) return HttpResponse.Error("url required", 400);
         bool newTab = !doc.RootElement.TryGetProperty("newTab", out var nt) || nt.ValueKind != JsonValueKind.False;
-        var ok = _host.OpenAsync(url, newTab).GetAwaiter().GetResult();
-        return HttpResponse.Json(new { ok = true, tab = ok });
+        var tab = _host.OpenAsync(url, newTab).GetAwaiter().GetResult();
+        return HttpResponse.Json(new { ok = true, tab });
     }
 
     private HttpResponse AgentSnapshot(HttpRequest req)
@@ -516,11 +516,10 @@ public sealed class EldavanService : IDisposable
         if (string.IsNullOrWhiteSpace(name)) return HttpResponse.Error("name required", 400);
         var args = doc.RootElement.TryGetProperty("args", out var a) ? a : default;
         var r = Omni.Call(name, args);
-        var ct = "application/json; charset=utf-8";
         return new HttpResponse
         {
             Status = r.Status >= 200 && r.Status < 500 ? r.Status : 502,
-            ContentType = ct,
+            ContentType = "application/json; charset=utf-8",
             Body = System.Text.Encoding.UTF8.GetBytes(r.Body)
         };
     }

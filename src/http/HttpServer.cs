@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -89,8 +88,7 @@ public sealed class HttpServer : IDisposable
         var head = ReadHeaderBlock(stream, 65_536);
         if (head == null || head.Length == 0) return null;
 
-        var text = head;
-        var lines = text.Split("\r\n");
+        var lines = head.Split("\r\n");
         var (method, path, rawQuery) = ParseRequestLine(lines[0]);
         if (method == null) return null;
 
