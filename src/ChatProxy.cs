@@ -14,7 +14,7 @@ namespace TelviNia;
 /// </summary>
 public static class ChatProxy
 {
-    private const string ConsoleUrl = "http://127.0.0.1:9641/api/chat";
+    private const string ConsoleUrl = Omni.ConsoleBase + "/api/chat";
     private const string NvidiaUrl = "http://127.0.0.1:8082/v1/chat/completions";
     private const string LocalUrl = "http://127.0.0.1:8081/v1/chat/completions";
 

@@ -37,8 +37,8 @@ public static class LinkProbe
     // Kind selects how the detail line is derived from a successful response.
     static readonly Endpoint[] Endpoints =
     {
-        new("console", "CONSOLE", "http://127.0.0.1:9641/api/health", "console", 3000),
-        new("forge", "FORGE", "http://127.0.0.1:8796/api/status", "forge", 8000),
+        new("console", "CONSOLE", Omni.ConsoleBase + "/api/health", "console", 3000),
+        new("forge", "FORGE", Omni.ForgeBase + "/api/status", "forge", 8000),
         new("manager", "MANAGER", "http://127.0.0.1:8790/", "plain", 2500),
         new("bridge", "BRIDGE", "http://127.0.0.1:8081/health", "plain", 2000),
         new("nvidia", "NVIDIA", "http://127.0.0.1:8082/health", "plain", 2000),
